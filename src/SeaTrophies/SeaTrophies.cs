@@ -11,6 +11,9 @@ using UnityEngine;
 
 namespace SeaTrophies;
 
+// Version 1.1.0 of the plug-in, its settings, catalog and scanner; the 1.2.0 files of the same
+// names replace them. Kept for reference, out of the build: no build defines this symbol.
+#if SEATROPHIES_1_1_0
 /// <summary>
 /// Loads in both the game client and the dedicated server, so the comfort values and the lock are
 /// present on the host that serves them.
@@ -534,6 +537,7 @@ internal static class ComfortScanner
         return true;
     }
 }
+#endif
 
 internal static class RestedPatches
 {

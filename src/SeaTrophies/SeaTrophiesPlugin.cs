@@ -57,7 +57,7 @@ public class SeaTrophiesPlugin : BaseUnityPlugin
     private void OnDestroy()
     {
         // Removes only the patches registered under this mod's Harmony id.
-        _harmony.UnpatchSelf();
+        _harmony.UnpatchAll(_harmony.Id);
     }
 
     internal ConfigEntry<T> BindSynced<T>(
