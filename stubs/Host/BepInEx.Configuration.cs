@@ -124,17 +124,12 @@ public class ConfigEntry<T> : ConfigEntryBase
     }
 }
 
+/// <summary>The loader shows these in its settings screen; the stand-in has none.</summary>
 public class ConfigDescription
 {
     public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
     {
-        Description = description;
-        AcceptableValues = acceptableValues;
     }
-
-    public string Description { get; }
-
-    public AcceptableValueBase AcceptableValues { get; }
 }
 
 public abstract class AcceptableValueBase
@@ -145,8 +140,5 @@ public class AcceptableValueList<T> : AcceptableValueBase
 {
     public AcceptableValueList(params T[] acceptableValues)
     {
-        AcceptableValues = acceptableValues;
     }
-
-    public T[] AcceptableValues { get; }
 }

@@ -260,21 +260,16 @@ public class Terminal : MonoBehaviour
         }
     }
 
+    /// <summary>Registers itself under its name; the stand-in has no help list and no cheat switch.</summary>
     public class ConsoleCommand
     {
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
         {
-            Description = description;
             Action = action;
-            IsCheat = isCheat;
             commands[command] = this;
         }
 
-        public string Description { get; }
-
         public ConsoleEvent Action { get; }
-
-        public bool IsCheat { get; }
     }
 
     public class ConsoleEventArgs
@@ -299,7 +294,6 @@ public class MessageHud : MonoBehaviour
 
     public enum MessageType
     {
-        TopLeft = 1,
         Center = 2,
     }
 
