@@ -131,7 +131,7 @@ internal static class ComfortScanner
             new[] { typeof(bool), typeof(Vector3) });
         if (withPos != null)
         {
-            level = (int)withPos.Invoke(null, new object[] { true, pos });
+            level = (int)withPos.Invoke(null, new object[] { player.InShelter(), pos });
         }
         else
         {

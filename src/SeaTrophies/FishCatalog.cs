@@ -70,7 +70,6 @@ internal static class FishCatalog
             "$animal_fish12", "animal_fish12"),
         new("TrophySerpent", "Serpent Trophy", "Serpent Trophy", false,
             "$item_trophy_serpent", "item_trophy_serpent",
-            "$item_serpentscale", "item_serpentscale",
             "TrophySerpent", "SerpentTrophy"),
     };
 

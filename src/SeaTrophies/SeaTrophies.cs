@@ -239,7 +239,7 @@ internal static class FishCatalog
         new("Fish10", "Northern Salmon", "Northern Salmon", true, "$animal_fish10", "animal_fish10"),
         new("Fish11", "Magmafish", "Magmafish", true, "$animal_fish11", "animal_fish11"),
         new("Fish12", "Pufferfish", "Pufferfish", true, "$animal_fish12", "animal_fish12"),
-        new("TrophySerpent", "Serpent Trophy", "Serpent Trophy", false, "$item_trophy_serpent", "item_trophy_serpent", "$item_serpentscale", "item_serpentscale", "TrophySerpent", "SerpentTrophy")
+        new("TrophySerpent", "Serpent Trophy", "Serpent Trophy", false, "$item_trophy_serpent", "item_trophy_serpent", "TrophySerpent", "SerpentTrophy")
     };
 
     /// <summary>
@@ -449,7 +449,7 @@ internal static class ComfortScanner
         MethodInfo? position = AccessTools.Method(typeof(SE_Rested), "CalculateComfortLevel", new[] { typeof(bool), typeof(Vector3) });
         if (position != null)
         {
-            comfort = (int)position.Invoke(null, new object[] { true, pos });
+            comfort = (int)position.Invoke(null, new object[] { player.InShelter(), pos });
         }
         else
         {

@@ -218,6 +218,9 @@ public class Player : MonoBehaviour
     public string GetPlayerName() => m_playerName;
 
     public int GetComfortLevel() => m_comfortLevel;
+
+    /// <summary>The stand-in world has no roofs, so a player is never in shelter.</summary>
+    public bool InShelter() => false;
 }
 
 public class SE_Rested
@@ -226,9 +229,8 @@ public class SE_Rested
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static int CalculateComfortLevel(bool inShelter, Vector3 position) => inShelter ? 2 : 1;
 
-    /// <summary>The stand-in world has no roofs, so a player is never in shelter.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static int CalculateComfortLevel(Player player) => CalculateComfortLevel(false, player.transform.position);
+    public static int CalculateComfortLevel(Player player) => CalculateComfortLevel(player.InShelter(), player.transform.position);
 }
 
 public class Terminal : MonoBehaviour

@@ -47,6 +47,7 @@ public class ComfortTests
         using var game = new GameSession();
         game.Stand("Fish1", 5, distance: 11f);
         game.Stand(null);
+        game.Stand("$item_serpentscale");
         Assert.Equal(0, game.Bonus);
 
         game.Stand("Fish1", 5, distance: 9f);
@@ -96,7 +97,7 @@ public class ComfortTests
 
         Time.Step(1f);
         Assert.Contains("Config file changed on disk. Reloaded 1 value(s): Q5 Perch 2 -> 3", game.Output);
-        Assert.Equal(SE_Rested.CalculateComfortLevel(true, game.Player.transform.position), game.Player.GetComfortLevel());
+        Assert.Equal(SE_Rested.CalculateComfortLevel(game.Player), game.Player.GetComfortLevel());
         Assert.Equal(3, game.Bonus);
     }
 
