@@ -18,8 +18,8 @@ internal static class ComfortScanner
     /// <summary>
     /// Stable hashes of the ZDO keys "quality" and "item".
     /// </summary>
-    private static readonly int QualityHash = global::StringExtensionMethods.GetStableHashCode("quality");
-    private static readonly int ItemHash = global::StringExtensionMethods.GetStableHashCode("item");
+    private static readonly int QualityHash = "quality".GetStableHashCode();
+    private static readonly int ItemHash = "item".GetStableHashCode();
 
     private static readonly System.Reflection.FieldInfo? CurrentItemNameField =
         AccessTools.Field(typeof(ItemStand), "m_currentItemName");
