@@ -129,7 +129,7 @@ internal static class PluginConfig
             return SerpentComfort != null ? Mathf.Clamp(SerpentComfort.Value, 1, 3) : 2;
         }
 
-        if (quality >= 5)
+        if (quality >= FishCatalog.Quality5)
         {
             if (ComfortQuality5.TryGetValue(def.Prefab, out var c5) && c5 != null)
             {
@@ -139,7 +139,7 @@ internal static class PluginConfig
             return 2;
         }
 
-        if (quality >= 4)
+        if (quality >= FishCatalog.Quality4)
         {
             if (ComfortQuality4.TryGetValue(def.Prefab, out var c4) && c4 != null)
             {
