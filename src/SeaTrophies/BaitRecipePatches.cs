@@ -18,8 +18,8 @@ internal static class BaitRecipePatches
     /// </summary>
     private static bool _applied;
 
-    // bait prefab, vanilla trophy, balanced trophy, balanced amount, display favor
-    private static readonly (string BaitPrefab, string FromTrophy, string ToTrophy, int Amount, string Favor)[] Map =
+    // bait prefab, vanilla trophy, balanced trophy, balanced amount, display flavor
+    private static readonly (string BaitPrefab, string FromTrophy, string ToTrophy, int Amount, string Flavor)[] Map =
     {
         ("FishingBaitForest", "TrophyTroll", "TrophyTroll", 20, "Mossy"),
         ("FishingBaitSwamp", "TrophyAbomination", "TrophyDraugr", 20, "Sticky"),
@@ -108,9 +108,9 @@ internal static class BaitRecipePatches
         // here and in RestoreVanilla.
         foreach (var row in Map)
         {
-            var fromNamed = !string.Equals(row.FromTrophy, row.ToTrophy, StringComparison.OrdinalIgnoreCase);
+            var swapsTrophy = !string.Equals(row.FromTrophy, row.ToTrophy, StringComparison.OrdinalIgnoreCase);
             var needsAmount = row.Amount != VanillaAmount;
-            if (fromNamed || needsAmount)
+            if (swapsTrophy || needsAmount)
             {
                 if (TryApplyRecipe(row.BaitPrefab, row.FromTrophy, row.ToTrophy, row.Amount, true))
                 {
@@ -136,9 +136,9 @@ internal static class BaitRecipePatches
         var restored = 0;
         foreach (var row in Map)
         {
-            var fromNamed = !string.Equals(row.FromTrophy, row.ToTrophy, StringComparison.OrdinalIgnoreCase);
+            var swapsTrophy = !string.Equals(row.FromTrophy, row.ToTrophy, StringComparison.OrdinalIgnoreCase);
             var needsAmount = row.Amount != VanillaAmount;
-            if (fromNamed || needsAmount)
+            if (swapsTrophy || needsAmount)
             {
                 // The trophy arguments are swapped to turn the balanced trophy back into the
                 // vanilla one.

@@ -446,10 +446,10 @@ internal static class ComfortScanner
         Vector3 pos = player.transform.position;
         int comfort = 0;
 
-        MethodInfo? position = AccessTools.Method(typeof(SE_Rested), "CalculateComfortLevel", new[] { typeof(bool), typeof(Vector3) });
-        if (position != null)
+        MethodInfo? positionMethod = AccessTools.Method(typeof(SE_Rested), "CalculateComfortLevel", new[] { typeof(bool), typeof(Vector3) });
+        if (positionMethod != null)
         {
-            comfort = (int)position.Invoke(null, new object[] { player.InShelter(), pos });
+            comfort = (int)positionMethod.Invoke(null, new object[] { player.InShelter(), pos });
         }
         else
         {
@@ -506,10 +506,10 @@ internal static class ComfortScanner
                 MethodInfo? method = AccessTools.Method(typeof(ItemStand), "GetAttachedItem");
                 if (method != null)
                 {
-                    string? m = method.Invoke(stand, null) as string;
-                    if (!string.IsNullOrEmpty(m))
+                    string? result = method.Invoke(stand, null) as string;
+                    if (!string.IsNullOrEmpty(result))
                     {
-                        attached = m;
+                        attached = result;
                     }
                 }
             }
